@@ -1,6 +1,13 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
+public enum CraftingResult
+{
+    FAILED,
+    CRAFTING,
+    FINISHED
+}
+
 public class Item
 {
     public ItemData data;

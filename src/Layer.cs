@@ -50,7 +50,7 @@ public partial class Layer : Node3D
         }
     }
 
-    public void SetupLayer(int layerSize, int level, Dictionary<string, MeshInstance3D> tileMeshes, Vector2I collapseOrigin)
+    public void SetupLayer(int layerSize, int level, Dictionary<string, MeshInstance3D> tileMeshes, Vector2I collapseOrigin = default)
     {
 
         this.layerSize = layerSize;

@@ -1,6 +1,17 @@
 using Godot;
 using System.Collections.Generic;
 
+/// <summary>
+/// One tile to draw: its mesh key picks the multimesh, and its placeholders tell where content goes.
+/// </summary>
+public class TileRenderData
+{
+    public Tile Tile;
+    public string MeshKey;
+    public Transform3D Transform;
+    public List<Placeholder> Placeholders;
+}
+
 public class MultiMeshHandler
 {
     private readonly Dictionary<string, MultiMeshInstance3D> multiMeshes;

@@ -1,6 +1,31 @@
 using Godot;
 using System.Text.Json.Serialization;
 
+/// <summary>
+/// A topic's progress. BLOCKED is the state a topic starts in before its parent is known to be
+/// done; it is the same value as UNDEFINED.
+/// </summary>
+public enum ResearchState
+{
+    UNDEFINED,
+    BLOCKED = UNDEFINED,
+    AVAILABLE,
+    LOCKED,
+    RESEARCHING,
+    RESEARCHED
+}
+
+/// <summary>
+/// FINISHED_PARENT ends a topic and puts it back to AVAILABLE.
+/// </summary>
+public enum ResearchResult
+{
+    FAILED,
+    RESEARCHING,
+    FINISHED,
+    FINISHED_PARENT
+}
+
 public class Research
 {
     /// <summary>
