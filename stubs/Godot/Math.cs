@@ -84,7 +84,7 @@ namespace Godot
 		public bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
 		public override bool Equals(object obj) => obj is Vector3 other && Equals(other);
 		public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", X, Y, Z);
+		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", X + 0f, Y + 0f, Z + 0f);
 	}
 
 	public struct Vector3I : IEquatable<Vector3I>

@@ -50,6 +50,7 @@ public static class Program
 	{
 		string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		string command = words[0];
+		string rest = line.Substring(command.Length).Trim();
 		string Word(int index) => index < words.Length ? words[index] : throw new ArgumentException($"'{command}' needs more words");
 		switch (command)
 		{
@@ -63,8 +64,8 @@ public static class Program
 				Input.ActionRelease(Word(1));
 				return;
 			case "click":
-				BaseButton button = Find(Word(1)) is BaseButton found ? found : Descendants(Find(Word(1))).OfType<BaseButton>().FirstOrDefault()
-					?? throw new ArgumentException($"no button in '{Word(1)}'");
+				BaseButton button = Find(rest) is BaseButton found ? found : Descendants(Find(rest)).OfType<BaseButton>().FirstOrDefault()
+					?? throw new ArgumentException($"no button in '{rest}'");
 				button.GrabFocus();
 				if (button.Disabled) Console.WriteLine($"error: '{button.Name}' is disabled");
 				else button.EmitSignal("pressed");
@@ -101,7 +102,7 @@ public static class Program
 					new StringName(Word(2)), long.Parse(Word(3)), new StringName(Word(4)), long.Parse(Word(5)));
 				break;
 			case "pick":
-				GraphNode node = Find<GraphNode>(Word(1));
+				GraphNode node = Find<GraphNode>(rest);
 				if (node.GetParent() is GraphEdit graph)
 				{
 					if (picked != null && GodotObject.IsInstanceValid(picked) && picked != node) graph.EmitSignal("node_deselected", picked);
@@ -111,11 +112,11 @@ public static class Program
 				break;
 			case "hover":
 				if (hovered != null && GodotObject.IsInstanceValid(hovered)) hovered.EmitSignal("mouse_exited");
-				hovered = words.Length > 1 ? Find<Control>(Word(1)) : null;
+				hovered = rest.Length > 0 ? Find<Control>(rest) : null;
 				hovered?.EmitSignal("mouse_entered");
 				break;
 			case "show":
-				Console.Write(Show(words.Length > 1 ? Find(Word(1)) : tree.CurrentScene));
+				Console.Write(Show(rest.Length > 0 ? Find(rest) : tree.CurrentScene));
 				return;
 			default:
 				throw new ArgumentException($"unknown command '{command}'");
@@ -140,15 +141,11 @@ public static class Program
 	/// </summary>
 	private static Node Find(string name)
 	{
-		int index = 1;
+		IEnumerable<Node> Matches(string end) => Descendants(tree.Root).Where(node => PathOf(node).EndsWith("/" + end));
 		int hash = name.LastIndexOf('#');
-		if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int k))
-		{
-			index = k;
-			name = name.Substring(0, hash);
-		}
-		return Descendants(tree.Root).Where(node => PathOf(node).EndsWith("/" + name)).Skip(index - 1).FirstOrDefault()
-			?? throw new ArgumentException($"no node '{name}'");
+		if (!Matches(name).Any() && hash > 0 && int.TryParse(name.Substring(hash + 1), out int k))
+			return Matches(name.Substring(0, hash)).Skip(k - 1).FirstOrDefault() ?? throw new ArgumentException($"no node '{name}'");
+		return Matches(name).FirstOrDefault() ?? throw new ArgumentException($"no node '{name}'");
 	}
 
 	private static T Find<T>(string name) where T : Node =>
@@ -157,14 +154,17 @@ public static class Program
 	private static string Show(Node root)
 	{
 		var text = new StringBuilder();
-		ShowNode(root, 0, text);
+		ShowNode(root, 0, text, true);
 		var sounds = Descendants(tree.Root).OfType<AudioStreamPlayer>().Select(player => $"{player.Name} {player.PlayCount}");
 		text.AppendLine($"window: {DisplayServer.WindowGetMode()}, borderless {DisplayServer.WindowGetFlag(DisplayServer.WindowFlags.Borderless)}; " +
 			$"Master: {AudioServer.GetBusVolumeDb(0):0.0} dB, mute {AudioServer.IsBusMute(0)}; sounds: {string.Join(", ", sounds)}");
 		return text.ToString();
 	}
 
-	private static void ShowNode(Node node, int depth, StringBuilder text)
+	/// <summary>
+	/// One line a node; the children of a Node3D are listed one level deep, with their child count.
+	/// </summary>
+	private static void ShowNode(Node node, int depth, StringBuilder text, bool listChildren)
 	{
 		text.Append(new string(' ', depth * 2)).Append(node.GetType().Name).Append(' ').Append(node.Name);
 		bool hidden = node is CanvasItem { Visible: false } || node is Node3D { Visible: false };
@@ -174,13 +174,13 @@ public static class Program
 			return;
 		}
 		text.Append(Describe(node)).AppendLine();
-		if (node.GetParent() is Node3D)
+		if (!listChildren)
 		{
 			if (node.GetChildCount() > 0) text.Append(new string(' ', depth * 2 + 2)).AppendLine($"({node.GetChildCount()} children)");
 			return;
 		}
 		foreach (Node child in node.GetChildren())
-			ShowNode(child, depth + 1, text);
+			ShowNode(child, depth + 1, text, node is not Node3D);
 	}
 
 	private static string Describe(Node node)

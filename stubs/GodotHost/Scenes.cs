@@ -186,7 +186,9 @@ public static class Scenes
 		tutorial.Set("contentLabel", Add<RichTextLabel>(tutorial, "Content"));
 		tutorial.Set("progressLabel", Add<RichTextLabel>(tutorial, "Progress"));
 		tutorial.Set("nextButton", Add<Button>(tutorial, "Next"));
-		tutorial.Set("skipButton", Add<Button>(tutorial, "Skip"));
+		Button skip = Add<Button>(tutorial, "Skip");
+		skip.Text = "Skip";
+		tutorial.Set("skipButton", skip);
 		return main;
 	}
 
