@@ -44,15 +44,15 @@ public class ExploreNode : ProgramNode
         // Random sampling, not a scan: twice the tile count of one layer, e.g. a 10-wide layer
         // gives 200 tries, so a few unvisited tiles can be missed.
         int maxAttempts = (int)Math.Pow(GameData.layerSize, 2) * 2;
-        // Layer 0 is never chosen; Y ranges from 0 to minY minus 1, so a lowestLayer of 3 samples
-        // layers 0 to 2 and a value of 0 or 1 samples only layer 0.
-        int minY = Math.Max(GameData.lowestLayer, 1);
+        // Y ranges over every layer the open gates reach, 0 to lowestLayer, and never past the last
+        // layer.
+        int maxY = Math.Min(GameData.lowestLayer, GameData.ruinSize - 1);
 
         for (int i = 0; i <= maxAttempts; i++)
         {
             targetPosition = new Vector3I(
                 GameData.rand.Next(GameData.layerSize),
-                GameData.rand.Next(minY),
+                GameData.rand.Next(maxY + 1),
                 GameData.rand.Next(GameData.layerSize)
             );
 

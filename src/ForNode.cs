@@ -25,7 +25,7 @@ public class ForNode : ProgramNode
             amountExecuted = 0;
         }
 
-        if (!condition)
+        if (condition)
         {
             return NodeResult.CONDITIONFALSE;
         }

@@ -35,8 +35,8 @@ public static class ResourceDistributor
 
     private static float GetWeight(string resource, int layer)
     {
-        // Lerp with the layer as t: weights [1, 3] give 1 at layer 0, 3 at layer 1, and 5 at layer
-        // 2, since it is not clamped.
-        return Mathf.Lerp(weights[resource][0], weights[resource][1], layer);
+        // Lerp with the layer's depth ratio as t: weights [1, 3] give 1 at the top and 2 half-way
+        // down the ruin.
+        return Mathf.Lerp(weights[resource][0], weights[resource][1], Mathf.Clamp((float)layer / GameData.ruinSize, 0f, 1f));
     }
 }

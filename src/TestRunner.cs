@@ -44,6 +44,9 @@ public partial class TestRunner : Node
         Run("Layer generation succeeds above threshold", TestLayerGenerationSuccessRate);
         Run("Item data readable names are stable", TestItemDataReadableNames);
         Run("Resource files load core game data", TestResourceFilesLoadCoreData);
+        Run("Deep layers draw more than one resource", TestDeepLayersDrawSeveralResources);
+        Run("Explore reaches the layer behind the open gate", TestExploreTargetsLowestOpenLayer);
+        Run("Lights move toward their tile", TestLightMovesTowardTile);
 
         GD.Print($"Tests passed: {passedTests}, failed: {failedTests}");
         // The exit code is 0 only when every check passed, so a script or CI job running the game
@@ -534,13 +537,13 @@ public partial class TestRunner : Node
 
     private void TestForNodeStopsAfterConfiguredAmount()
     {
-        // The iteration count lives inside the node. With amount 2, it reports CONDITIONFALSE for
-        // two calls and SUCCESS on the third.
+        // The iteration count lives inside the node. With amount 2, it reports SUCCESS (the top
+        // branch) for two calls and CONDITIONFALSE (the bottom branch) on the third.
         ForNode node = new ForNode { amount = 2 };
 
-        AssertEqual(NodeResult.CONDITIONFALSE, node.Execute(null, 0.0), "first iteration");
-        AssertEqual(NodeResult.CONDITIONFALSE, node.Execute(null, 0.0), "second iteration");
-        AssertEqual(NodeResult.SUCCESS, node.Execute(null, 0.0), "loop finished");
+        AssertEqual(NodeResult.SUCCESS, node.Execute(null, 0.0), "first iteration");
+        AssertEqual(NodeResult.SUCCESS, node.Execute(null, 0.0), "second iteration");
+        AssertEqual(NodeResult.CONDITIONFALSE, node.Execute(null, 0.0), "loop finished");
     }
 
     private void TestRuntimeNodeKeepsEditorIdWithoutSharingState()
@@ -713,6 +716,49 @@ public partial class TestRunner : Node
 
         AssertTrue(hasStartNode, "start node prefab loaded");
         AssertTrue(allNodesHaveTooltips, "dsl nodes have tooltip text");
+    }
+
+    private void TestDeepLayersDrawSeveralResources()
+    {
+        // Half-way down the ruin every weight lies between its top and bottom value, so the draws
+        // must not all be the same resource.
+        HashSet<string> drawn = new HashSet<string>();
+        for (int i = 0; i < 50; i++)
+        {
+            drawn.Add(ResourceDistributor.GetResource(GameData.ruinSize / 2));
+        }
+
+        AssertTrue(drawn.Count > 1, "deep layer draws should vary");
+    }
+
+    private void TestExploreTargetsLowestOpenLayer()
+    {
+        // Layer 0's only tile is explored and the first gate is open, so only layer 1 is left.
+        GameData.ruinSize = 2;
+        GameData.layerSize = 1;
+        GameData.lowestLayer = 1;
+        GameData.map = new Layer[] { CreateTestLayer(0, "spawn"), CreateTestLayer(1, "spawn") };
+        GameData.map[0].tiles[0, 0].wasVisited = true;
+        Pathfinding.BuildAStarGraph();
+        ExploreNode node = new ExploreNode();
+
+        node.Execute(new Robot { Position = Vector3.Zero }, 0.0);
+
+        AssertEqual(1, node.targetPosition.Y, "explore target layer");
+    }
+
+    private void TestLightMovesTowardTile()
+    {
+        Tile tile = new Tile { containsLight = true, ContentNode = new Node3D() };
+        AddChild(tile.ContentNode);
+        Transform3D placeholder = new Transform3D(Basis.Identity, new Vector3(0, 2, 0));
+
+        tile.SpawnContent(new Dictionary<string, MeshInstance3D> { { "light", new MeshInstance3D() } },
+            Transform3D.Identity, new List<Placeholder> { new Placeholder("Light_1", placeholder) });
+
+        // The light starts at the placeholder and is moved 0.1 toward the tile's origin.
+        AssertClose(1.9f, LightHandler.lights[LightHandler.lights.Count - 1].Position.Y, 0.001f, "light moved toward tile");
+        tile.ContentNode.Free();
     }
 
     /// <summary>

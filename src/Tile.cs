@@ -139,9 +139,8 @@ public class Tile {
             Position = placeholder.transform.Origin
         };
 
-        // MoveToward returns a new vector and the result is not assigned, so the light keeps the
-        // placeholder's position.
-        newLight.Position.MoveToward(transform.Origin, 0.1f);
+        // The light is moved a little from the placeholder toward the tile.
+        newLight.Position = newLight.Position.MoveToward(transform.Origin, 0.1f);
         LightHandler.lights.Add(newLight);
         newLightMesh.AddChild(newLight);
         ContentNode.AddChild(newLightMesh);
