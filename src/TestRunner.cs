@@ -47,6 +47,19 @@ public partial class TestRunner : Node
         Run("Deep layers draw more than one resource", TestDeepLayersDrawSeveralResources);
         Run("Explore reaches the layer behind the open gate", TestExploreTargetsLowestOpenLayer);
         Run("Lights move toward their tile", TestLightMovesTowardTile);
+        Run("World setup turns a text seed into the game seed", TestWorldSetupStartsWithTextSeed);
+        Run("New game builds the ruin, a robot and the HUD", TestNewGameBuildsWorld);
+        Run("Gate opens only after paying its ingredients", TestGateOpensAfterPayment);
+        Run("Coding window runs a program on the robot", TestCodingWindowRunsProgram);
+        Run("Coding window saves, loads and deletes scripts", TestCodingWindowScriptFiles);
+        Run("Harvest, craft and explore nodes change world and inventory", TestWorkNodesChangeWorldAndInventory);
+        Run("Map shows tiles and robots", TestMapShowsTilesAndRobots);
+        Run("Robot list spawns and follows robots", TestRobotListSpawnsAndFollows);
+        Run("Research graph pays and finishes a topic", TestResearchGraphFinishesTopic);
+        Run("Inventory panel lists stacks and space", TestInventoryPanelListsStacks);
+        Run("Options change settings and lights", TestOptionsChangeSettings);
+        Run("Saved game loads from the main menu", TestSavedGameLoadsFromMenu);
+        Run("Game over and tutorial panels", TestGameOverAndTutorial);
 
         GD.Print($"Tests passed: {passedTests}, failed: {failedTests}");
         // The exit code is 0 only when every check passed, so a script or CI job running the game
@@ -72,6 +85,17 @@ public partial class TestRunner : Node
         {
             failedTests++;
             GD.PrintErr("[FAIL] " + name + ": " + exception.Message);
+        }
+        finally
+        {
+            // Scenes a check added under the root are freed, even when the check failed.
+            foreach (Node scene in GetTree().Root.GetChildren())
+            {
+                if (scene != this)
+                {
+                    scene.Free();
+                }
+            }
         }
     }
 
@@ -759,6 +783,301 @@ public partial class TestRunner : Node
         // The light starts at the placeholder and is moved 0.1 toward the tile's origin.
         AssertClose(1.9f, LightHandler.lights[LightHandler.lights.Count - 1].Position.Y, 0.001f, "light moved toward tile");
         tile.ContentNode.Free();
+    }
+
+    private void TestWorldSetupStartsWithTextSeed()
+    {
+        WorldSetup setup = AddScene<WorldSetup>("res://Scenes/WorldSetup.tscn");
+        setup.GetNode<LineEdit>("SeedInput").Text = "a";
+
+        setup.OnSeedChanged("a");
+        setup.OnStartPressed();
+
+        // "a" is not a number, so it becomes 17 * 31 + 97 = 624.
+        AssertEqual("Selected seed: 624", setup.GetNode<RichTextLabel>("SeedPreview").Text, "seed preview");
+        AssertEqual(624, GameData.seed, "game seed");
+    }
+
+    private void TestNewGameBuildsWorld()
+    {
+        Node game = AddScene<Node>(GameScene);
+        game.GetNode<UIHandler>("UI")._Process(0.0);
+
+        AssertEqual(10, GameData.map.Length, "layer count");
+        foreach (Layer layer in GameData.map)
+        {
+            AssertTrue(layer.gateIngredients.Count > 0, "gate requirements");
+        }
+        AssertEqual(1, GameData.robots.Count, "robot count");
+        AssertEqual(GameData.map[0].tiles[0, 0].Position, GameData.robots[0].Position, "robot on spawn tile");
+        AssertEqual("Layer: 1/10", game.GetNode<RichTextLabel>("UI/TopBar/Layer").Text, "layer label");
+    }
+
+    private void TestGateOpensAfterPayment()
+    {
+        Node game = AddScene<Node>(GameScene);
+        World world = game.GetNode<World>("World");
+        // A pressed action counts as just pressed for the rest of this frame.
+        Input.ActionPress("layer_down");
+
+        world.UpdateGameLoop(0.0);
+        AssertEqual(0, GameData.currentLayer, "closed gate keeps the layer");
+
+        foreach (Ingredient ingredient in GameData.map[0].gateIngredients)
+        {
+            GameData.inventory.AddItem(new Item { data = GameData.availableItems[ingredient.Item] }, ingredient.Amount);
+        }
+        game.GetNode<UIHandler>("UI").UnlockLayer();
+        world.UpdateGameLoop(0.0);
+        Input.ActionRelease("layer_down");
+
+        AssertTrue(GameData.map[0].isGateOpen, "gate open");
+        AssertEqual(0, GameData.inventory.items.Count, "gate ingredients paid");
+        AssertEqual(1, GameData.currentLayer, "went down a layer");
+        AssertEqual(1, GameData.visibleLayer, "lower layer shown");
+    }
+
+    private void TestCodingWindowRunsProgram()
+    {
+        Node game = AddScene<Node>(GameScene);
+        CodingWindow window = OpenMoveProgram(game);
+        Robot robot = GameData.robots[0];
+        Tile target = GameData.map[0].tiles[0, 1];
+
+        window.CompileProgram();
+        AssertTrue(robot.isExecuting, "robot executes the program");
+        for (int i = 0; i < 600 && robot.isExecuting; i++)
+        {
+            robot._Process(1.0 / 60.0);
+        }
+
+        AssertEqual(target.Position, robot.Position, "robot reached the target");
+        AssertTrue(target.wasVisited, "target tile visited");
+    }
+
+    private void TestCodingWindowScriptFiles()
+    {
+        Node game = AddScene<Node>(GameScene);
+        CodingWindow window = OpenMoveProgram(game);
+        GraphEdit editor = window.GetNode<GraphEdit>("Editor");
+        OptionButton scripts = window.GetNode<OptionButton>("Scripts");
+        window.GetNode<LineEdit>("ScriptName").Text = "job_test_script";
+
+        window.SaveProgram();
+        window.ClearWindow();
+        AssertEqual(0, editor.GetConnectionList().Count, "window cleared");
+        for (int i = 0; i < scripts.ItemCount; i++)
+        {
+            if (scripts.GetItemText(i) == "job_test_script")
+            {
+                window.LoadProgram(i);
+            }
+        }
+
+        AssertEqual(1, editor.GetConnectionList().Count, "link loaded");
+        AssertClose(1.0f, (float)editor.GetNode<SpinBox>("MoveNode/Values/CoordinateZ").Value, 0.001f, "move target loaded");
+        window.DeleteProgram();
+        AssertFalse(FileHandler.LoadProgramNames().Contains("job_test_script"), "script deleted");
+    }
+
+    private void TestWorkNodesChangeWorldAndInventory()
+    {
+        GameData.ruinSize = 1;
+        GameData.layerSize = 1;
+        GameData.map = new Layer[] { CreateTestLayer(0, "spawn") };
+        Pathfinding.BuildAStarGraph();
+        GameData.availableResearch["basics"].Complete();
+        Robot robot = new Robot { Position = Vector3.Zero };
+
+        // Harvest: one stone from the tile into the inventory once a second has passed.
+        AssertEqual(NodeResult.SUCCESS, new HarvestNode().Execute(robot, 1.0), "harvest result");
+        AssertEqual(1, GameData.inventory.GetItemAmount("stone"), "harvested stone");
+
+        // Craft: steam's ingredients are consumed and one steam is added after its craft time.
+        ItemData steam = GameData.availableItems["steam"];
+        foreach (Ingredient ingredient in steam.Inputs)
+        {
+            GameData.inventory.AddItem(new Item { data = GameData.availableItems[ingredient.Item] }, ingredient.Amount);
+        }
+        CraftNode craft = new CraftNode { selectedItem = new Item { data = steam }, amount = 1 };
+        AssertEqual(NodeResult.SUCCESS, craft.Execute(null, steam.CraftTime), "craft result");
+        AssertEqual(1, GameData.inventory.GetItemAmount("steam"), "crafted steam");
+        AssertEqual(2, GameData.inventory.items.Count, "ingredients consumed");
+
+        // Explore: the robot walks the generated ruin and reveals tiles beyond the spawn tile.
+        GameData.seed = 624;
+        Node game = AddScene<Node>(GameScene);
+        ExploreNode explore = new ExploreNode();
+        for (int i = 0; i < 3000 && VisitedTiles(GameData.map[0]) < 3; i++)
+        {
+            explore.Execute(GameData.robots[0], 1.0 / 60.0);
+        }
+        AssertTrue(VisitedTiles(GameData.map[0]) >= 3, "explored tiles");
+    }
+
+    private void TestMapShowsTilesAndRobots()
+    {
+        Node game = AddScene<Node>(GameScene);
+        Map map = game.GetNode<Map>("UI/Content/Map");
+
+        map.Show();
+        map.ShowMap();
+
+        // A header row and column come first, so the spawn tile (0, 0) is child layerSize + 2.
+        Node grid = map.GetNode("Grid");
+        AssertEqual((GameData.layerSize + 1) * (GameData.layerSize + 1), grid.GetChildCount(), "grid size");
+        AssertTrue(((TextureRect)grid.GetChild(GameData.layerSize + 2)).TooltipText.Contains("Robot #1"), "robot on map");
+    }
+
+    private void TestRobotListSpawnsAndFollows()
+    {
+        Node game = AddScene<Node>(GameScene);
+        GameData.inventory.AddItem(new Item { data = GameData.availableItems["stone_robot"] }, 1);
+        RobotList list = game.GetNode<RobotList>("UI/Content/RobotList");
+
+        list.Show();
+        list.OnRobotSelect(1);
+        list.SpawnRobot();
+
+        Robot robot = GameData.robots[1];
+        AssertTrue(robot.GetParent() == game.GetNode("World"), "robot spawned in world");
+        AssertEqual("stone_robot", robot.robotType, "robot type");
+        AssertEqual(0, GameData.inventory.GetItemAmount("stone_robot"), "robot item taken");
+
+        ((RobotDisplay)list.GetNode("Robots").GetChild(1)).OnFollowToClicked();
+        Camera3d camera = game.GetNode<Camera3d>("Camera");
+        camera.MoveCamera(0.1);
+        AssertClose(robot.Position.Z + 4, camera.Position.Z, 0.001f, "camera follows robot");
+    }
+
+    private void TestResearchGraphFinishesTopic()
+    {
+        Node game = AddScene<Node>(GameScene);
+        Research stoneAge = GameData.availableResearch["stoneage"];
+        foreach (Ingredient input in stoneAge.data.Inputs)
+        {
+            GameData.inventory.AddItem(new Item { data = GameData.availableItems[input.Item] }, input.Amount);
+        }
+        ResearchList research = game.GetNode<ResearchList>("UI/Content/Research");
+        research.Show();
+        research.SetupGraph();
+
+        // The graph node holds the topic's icon, then its button.
+        research.GetNode("Graph/stoneage").GetChild(1).EmitSignal("pressed");
+        research._Process(stoneAge.data.CraftTime);
+
+        AssertEqual(0, GameData.inventory.items.Count, "research inputs paid");
+        AssertEqual(ResearchState.RESEARCHED, stoneAge.state, "topic researched");
+        AssertEqual(ResearchState.AVAILABLE, GameData.availableResearch["iron_robotics"].state, "child available");
+    }
+
+    private void TestInventoryPanelListsStacks()
+    {
+        Node game = AddScene<Node>(GameScene);
+        ItemData stoneData = GameData.availableItems["stone"];
+        GameData.inventory.AddItem(new Item { data = stoneData }, stoneData.StackSize + 5);
+        InventoryDisplay inventory = game.GetNode<InventoryDisplay>("UI/Content/Inventory");
+
+        inventory.Show();
+
+        Node items = inventory.GetNode("Items");
+        AssertEqual(2, items.GetChildCount(), "one row a stack");
+        AssertEqual("5/" + stoneData.StackSize, ((ItemDisplay)items.GetChild(1)).amount.Text, "stack amount");
+        AssertEqual("Used space: 2/100", inventory.GetNode<RichTextLabel>("Space").Text, "used space");
+    }
+
+    private void TestOptionsChangeSettings()
+    {
+        Node game = AddScene<Node>(GameScene);
+        OptionsMenu options = game.GetNode<OptionsMenu>("UI/Options");
+        Color red = new Color(1, 0, 0);
+
+        options.OnScreenModeSelected(1);
+        options.OnSoundVolumeChanged(50);
+        options.OnLightColorChanged(red);
+
+        AssertEqual(1, GameData.screenMode, "screen mode");
+        AssertClose(0.5f, GameData.soundVolume, 0.001f, "sound volume");
+        AssertEqual(red, GameData.lightColor, "light color");
+        AssertTrue(LightHandler.lights.Count > 0, "the spawn tile is lit");
+        AssertTrue(LightHandler.lights.TrueForAll(light => light.LightColor == red), "lights recoloured");
+    }
+
+    private void TestSavedGameLoadsFromMenu()
+    {
+        Node game = AddScene<Node>(GameScene);
+        GameData.inventory.AddItem(new Item { data = GameData.availableItems["water"] }, 7);
+        GameData.availableResearch["stoneage"].Complete();
+        GameData.robots[0].robotType = "bronze_robot";
+        game.GetNode<UIHandler>("UI").SaveGame();
+        game.Free();
+
+        MainMenu menu = AddScene<MainMenu>("res://Scenes/MainMenu.tscn");
+        menu.OnLoadPressed();
+        menu.Free();
+        AssertTrue(GameData.loadSaveOnStart, "load requested");
+        AddScene<Node>(GameScene);
+
+        AssertEqual(7, GameData.inventory.GetItemAmount("water"), "inventory restored");
+        AssertEqual(ResearchState.RESEARCHED, GameData.availableResearch["stoneage"].state, "research restored");
+        AssertEqual("bronze_robot", GameData.robots[0].robotType, "robot restored");
+    }
+
+    private void TestGameOverAndTutorial()
+    {
+        GameData.showTutorial = true;
+        Node game = AddScene<Node>(GameScene);
+        GameData.robots.Clear();
+
+        game.GetNode<UIHandler>("UI")._Process(0.0);
+        AssertTrue(game.GetNode<PanelContainer>("UI/GameOver").Visible, "game over shown");
+
+        TutorialBubble tutorial = game.GetNode<TutorialBubble>("UI/Tutorial");
+        tutorial.GetNode("Next").EmitSignal("pressed");
+        AssertEqual("2/21", tutorial.GetNode<RichTextLabel>("Progress").Text, "tutorial advanced");
+        tutorial.GetNode("Skip").EmitSignal("pressed");
+        AssertFalse(tutorial.Visible, "tutorial hidden");
+    }
+
+    private const string GameScene = "res://Scenes/Game.tscn";
+
+    /// <summary>
+    /// Instantiates a scene and adds it under the tree's root, as a scene change does.
+    /// </summary>
+    private T AddScene<T>(string path) where T : Node
+    {
+        T scene = GD.Load<PackedScene>(path).Instantiate<T>();
+        GetTree().Root.AddChild(scene);
+        return scene;
+    }
+
+    /// <summary>
+    /// Opens the coding window for the first robot and builds Start linked to a Move to tile
+    /// (0, 0, 1), which the spawn tile always opens onto.
+    /// </summary>
+    private CodingWindow OpenMoveProgram(Node game)
+    {
+        CodingWindow window = game.GetNode<CodingWindow>("UI/Content/CodingWindow");
+        window.SetRobot(GameData.robots[0]);
+        window.Show();
+        window.GetNode("Blocks/Start").EmitSignal("pressed");
+        window.GetNode("Blocks/Move").EmitSignal("pressed");
+        window.GetNode<SpinBox>("Editor/MoveNode/Values/CoordinateZ").Value = 1;
+        window.OnNodeConnect("StartNode", 0, "MoveNode", 0);
+        return window;
+    }
+
+    private int VisitedTiles(Layer layer)
+    {
+        int visited = 0;
+        foreach (Tile tile in layer.tiles)
+        {
+            if (tile.wasVisited)
+            {
+                visited++;
+            }
+        }
+        return visited;
     }
 
     /// <summary>

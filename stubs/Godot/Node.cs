@@ -345,7 +345,7 @@ namespace Godot
 				deleteQueue.RemoveAt(0);
 				node.Free();
 			}
-			if (pendingScene != null)
+			if (pendingScene != null && ExitCode == null)
 			{
 				string path = pendingScene;
 				pendingScene = null;
