@@ -193,17 +193,8 @@ public static class Program
 				var items = Enumerable.Range(0, option.ItemCount).Select(i => (i == option.Selected ? "*" : "") + option.GetItemText(i));
 				parts.Add("items [" + string.Join(" | ", items) + "]");
 				break;
-			case Button button:
-				parts.Add("text " + Quote(button.Text));
-				break;
-			case Label label:
-				parts.Add("text " + Quote(label.Text));
-				break;
-			case RichTextLabel richText:
-				parts.Add("text " + Quote(richText.Text));
-				break;
-			case LineEdit lineEdit:
-				parts.Add("text " + Quote(lineEdit.Text));
+			case Button or Label or RichTextLabel or LineEdit:
+				parts.Add("text " + Quote(node switch { Button b => b.Text, Label l => l.Text, RichTextLabel r => r.Text, _ => ((LineEdit)node).Text }));
 				break;
 			case Godot.Range range:
 				parts.Add($"value {range.Value} ({range.MinValue}..{range.MaxValue})");
