@@ -54,14 +54,13 @@ namespace Godot
 		public float OffsetTop { get; set; }
 		public float OffsetRight { get; set; }
 		public float OffsetBottom { get; set; }
-		public LayoutPreset AnchorsPreset { get; private set; }
 		public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
 		public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
 		public string TooltipText { get; set; } = "";
 
 		public Vector2 GlobalPosition => GetParent() is Control parent ? parent.GlobalPosition + Position : Position;
 
-		public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) => AnchorsPreset = preset;
+		public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) { }
 		public void AddThemeColorOverride(StringName name, Color color) => themeOverrides["color/" + name] = color;
 		public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => themeOverrides["stylebox/" + name] = stylebox;
 

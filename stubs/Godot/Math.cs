@@ -13,8 +13,6 @@ namespace Godot
 
 		public Vector2(float x, float y) { X = x; Y = y; }
 
-		public static readonly Vector2 Zero = new(0, 0);
-
 		public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
 		public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
 		public static Vector2 operator /(Vector2 a, float d) => new(a.X / d, a.Y / d);
@@ -70,9 +68,6 @@ namespace Godot
 			float length = difference.Length();
 			return length <= delta || length < 1e-5f ? to : this + difference / length * delta;
 		}
-
-		public float Dot(Vector3 b) => X * b.X + Y * b.Y + Z * b.Z;
-		public Vector3 Cross(Vector3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
 
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 		public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);

@@ -39,7 +39,6 @@ namespace Godot
 		public Format GetFormat() => format;
 		public void Fill(Color color) => System.Array.Fill(pixels, color);
 		public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-		public Color GetPixel(int x, int y) => pixels[y * width + x];
 
 		public void Convert(Format newFormat)
 		{

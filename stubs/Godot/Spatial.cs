@@ -96,7 +96,6 @@ namespace Godot
 		}
 
 		public void SetInstanceTransform(int instance, Transform3D transform) => transforms[instance] = transform;
-		public Transform3D GetInstanceTransform(int instance) => transforms[instance];
 	}
 
 	public class MultiMeshInstance3D : Node3D

@@ -26,7 +26,6 @@ namespace Godot
 		public override bool Equals(object obj) => obj is StringName other && Equals(other);
 		public override int GetHashCode() => name.GetHashCode();
 		public override string ToString() => name;
-		public bool IsEmpty => name.Length == 0;
 	}
 
 	public sealed class NodePath
@@ -104,7 +103,6 @@ namespace Godot
 
 		public double AsDouble() => value switch { double d => d, long l => l, bool b => b ? 1 : 0, _ => 0 };
 		public int AsInt32() => value switch { long l => (int)l, double d => (int)d, bool b => b ? 1 : 0, _ => 0 };
-		public bool AsBool() => value switch { bool b => b, long l => l != 0, double d => d != 0, _ => value != null };
 		public string AsString() => value switch
 		{
 			null => "",
@@ -116,7 +114,6 @@ namespace Godot
 		public StringName AsStringName() => value as StringName ?? new StringName(AsString());
 		public Collections.Dictionary AsGodotDictionary() => value as Collections.Dictionary;
 		public Collections.Array AsGodotArray() => value as Collections.Array;
-		public GodotObject AsGodotObject() => value as GodotObject;
 
 		public static implicit operator Variant(bool from) => From(from);
 		public static implicit operator Variant(int from) => From(from);
