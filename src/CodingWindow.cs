@@ -58,13 +58,23 @@ public partial class CodingWindow : PanelContainer
                 return;
             }
 
+            // The block's links go first, as in ClearWindow, since the graph keeps them otherwise.
+            foreach (Godot.Collections.Dictionary connection in editorWindow.GetConnectionList())
+            {
+                if (connection["from_node"].AsStringName() == selectedNode.Name || connection["to_node"].AsStringName() == selectedNode.Name)
+                {
+                    editorWindow.DisconnectNode(connection["from_node"].AsStringName(), (int)connection["from_port"], connection["to_node"].AsStringName(), (int)connection["to_port"]);
+                }
+            }
+
             // Detaching from the graph before QueueFree removes the block from editorWindow's
             // children straight away instead of at the end of the frame.
             editorWindow.RemoveChild(selectedNode);
             selectedNode.QueueFree();
+            selectedNode = null;
         }
 
-        if (robot != null && Visible && robot.isExecuting)
+        if (robot != null && Visible)
         {
             UpdateCurrentNode();
         }

@@ -25,9 +25,9 @@ public class CraftNode : ProgramNode
             return NodeResult.FAILURE;
         }
 
-        // Ingredients are checked for the whole amount up front, so a run never starts that could
-        // not finish.
-        if (!GameData.inventory.CanCraft(selectedItem.data.Inputs, amount))
+        // Ingredients are checked for the units still to make, so a run never starts that could
+        // not finish; units already crafted have used theirs.
+        if (!GameData.inventory.CanCraft(selectedItem.data.Inputs, amount - selectedItem.amountCrafted))
         {
             lastExecutionMessage = "Not enough items to craft this";
             return NodeResult.FAILURE;

@@ -14,6 +14,13 @@ public partial class ResearchList : PanelContainer
 	{
 		RecalculateResearchStates();
 
+		// A topic restored from a save as RESEARCHING goes on from its elapsed time.
+		foreach (Research research in GameData.availableResearch.Values)
+		{
+			if (research.state == ResearchState.RESEARCHING)
+				currentResearch.Add(research);
+		}
+
 		if (Visible)
 			SetupGraph();
 	}

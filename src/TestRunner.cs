@@ -849,10 +849,12 @@ public partial class TestRunner : Node
         for (int i = 0; i < 600 && robot.isExecuting; i++)
         {
             robot._Process(1.0 / 60.0);
+            window._Process(1.0 / 60.0);
         }
 
         AssertEqual(target.Position, robot.Position, "robot reached the target");
         AssertTrue(target.wasVisited, "target tile visited");
+        AssertEqual(Colors.White, window.GetNode<Control>("Editor/MoveNode").SelfModulate, "no block highlighted after the run");
     }
 
     private void TestCodingWindowScriptFiles()
@@ -876,6 +878,18 @@ public partial class TestRunner : Node
 
         AssertEqual(1, editor.GetConnectionList().Count, "link loaded");
         AssertClose(1.0f, (float)editor.GetNode<SpinBox>("MoveNode/Values/CoordinateZ").Value, 0.001f, "move target loaded");
+
+        // Deleting the linked Move block drops its link and the selection, so Start takes a new one.
+        editor.EmitSignal("node_selected", editor.GetNode("MoveNode"));
+        Input.ActionPress("delete_node");
+        window._Process(0.0);
+        Input.ActionRelease("delete_node");
+        AssertEqual(0, editor.GetConnectionList().Count, "deleted block's link dropped");
+        AssertTrue(window.selectedNode == null, "selection forgotten");
+        window.GetNode("Blocks/Move").EmitSignal("pressed");
+        window.OnNodeConnect("StartNode", 0, "MoveNode", 0);
+        AssertEqual(1, editor.GetConnectionList().Count, "new link from start");
+
         window.DeleteProgram();
         AssertFalse(FileHandler.LoadProgramNames().Contains("job_test_script"), "script deleted");
     }
@@ -893,15 +907,16 @@ public partial class TestRunner : Node
         AssertEqual(NodeResult.SUCCESS, new HarvestNode().Execute(robot, 1.0), "harvest result");
         AssertEqual(1, GameData.inventory.GetItemAmount("stone"), "harvested stone");
 
-        // Craft: steam's ingredients are consumed and one steam is added after its craft time.
+        // Craft: ingredients for exactly two steam make two, one unit a craft time.
         ItemData steam = GameData.availableItems["steam"];
         foreach (Ingredient ingredient in steam.Inputs)
         {
-            GameData.inventory.AddItem(new Item { data = GameData.availableItems[ingredient.Item] }, ingredient.Amount);
+            GameData.inventory.AddItem(new Item { data = GameData.availableItems[ingredient.Item] }, ingredient.Amount * 2);
         }
-        CraftNode craft = new CraftNode { selectedItem = new Item { data = steam }, amount = 1 };
+        CraftNode craft = new CraftNode { selectedItem = new Item { data = steam }, amount = 2 };
+        AssertEqual(NodeResult.RUNNING, craft.Execute(null, steam.CraftTime), "first unit");
         AssertEqual(NodeResult.SUCCESS, craft.Execute(null, steam.CraftTime), "craft result");
-        AssertEqual(1, GameData.inventory.GetItemAmount("steam"), "crafted steam");
+        AssertEqual(2, GameData.inventory.GetItemAmount("steam"), "crafted steam");
         AssertEqual(2, GameData.inventory.items.Count, "ingredients consumed");
 
         // Explore: the robot walks the generated ruin and reveals tiles beyond the spawn tile.
@@ -1008,6 +1023,11 @@ public partial class TestRunner : Node
         Node game = AddScene<Node>(GameScene);
         GameData.inventory.AddItem(new Item { data = GameData.availableItems["water"] }, 7);
         GameData.availableResearch["stoneage"].Complete();
+        // iron_robotics is saved half-way through its research, with its inputs paid.
+        Research ironRobotics = GameData.availableResearch["iron_robotics"];
+        ironRobotics.state = ResearchState.RESEARCHING;
+        ironRobotics.paidResources = true;
+        ironRobotics.elapsedResearchTime = ironRobotics.data.CraftTime / 2;
         GameData.robots[0].robotType = "bronze_robot";
         game.GetNode<UIHandler>("UI").SaveGame();
         game.Free();
@@ -1016,10 +1036,12 @@ public partial class TestRunner : Node
         menu.OnLoadPressed();
         menu.Free();
         AssertTrue(GameData.loadSaveOnStart, "load requested");
-        AddScene<Node>(GameScene);
+        Node loaded = AddScene<Node>(GameScene);
+        loaded.GetNode<ResearchList>("UI/Content/Research")._Process(ironRobotics.data.CraftTime / 2);
 
         AssertEqual(7, GameData.inventory.GetItemAmount("water"), "inventory restored");
         AssertEqual(ResearchState.RESEARCHED, GameData.availableResearch["stoneage"].state, "research restored");
+        AssertEqual(ResearchState.RESEARCHED, GameData.availableResearch["iron_robotics"].state, "saved research finished");
         AssertEqual("bronze_robot", GameData.robots[0].robotType, "robot restored");
     }
 
