@@ -55,6 +55,7 @@ public partial class TestRunner : Node
         Run("Harvest, craft and explore nodes change world and inventory", TestWorkNodesChangeWorldAndInventory);
         Run("Map shows tiles and robots", TestMapShowsTilesAndRobots);
         Run("Robot list spawns and follows robots", TestRobotListSpawnsAndFollows);
+        Run("Camera pans no further than the ruin's edges", TestCameraStopsAtRuinEdges);
         Run("Research graph pays and finishes a topic", TestResearchGraphFinishesTopic);
         Run("Inventory panel lists stacks and space", TestInventoryPanelListsStacks);
         Run("Options change settings and lights", TestOptionsChangeSettings);
@@ -963,6 +964,30 @@ public partial class TestRunner : Node
         Camera3d camera = game.GetNode<Camera3d>("Camera");
         camera.MoveCamera(0.1);
         AssertClose(robot.Position.Z + 4, camera.Position.Z, 0.001f, "camera follows robot");
+    }
+
+    private void TestCameraStopsAtRuinEdges()
+    {
+        Node game = AddScene<Node>(GameScene);
+        Camera3d camera = game.GetNode<Camera3d>("Camera");
+        float step = camera.Speed * 0.1f;
+
+        // Backward stops at layerSize * 6 and forward at 0, each at most one step past the edge.
+        Input.ActionPress("move_backward");
+        for (int i = 0; i < 400; i++)
+        {
+            camera.MoveCamera(0.1);
+        }
+        Input.ActionRelease("move_backward");
+        AssertClose(GameData.layerSize * 6, camera.Position.Z, step, "back edge");
+
+        Input.ActionPress("move_forward");
+        for (int i = 0; i < 400; i++)
+        {
+            camera.MoveCamera(0.1);
+        }
+        Input.ActionRelease("move_forward");
+        AssertClose(0f, camera.Position.Z, step, "front edge");
     }
 
     private void TestResearchGraphFinishesTopic()

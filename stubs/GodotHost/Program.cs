@@ -68,6 +68,7 @@ public static class Program
 					?? throw new ArgumentException($"no button in '{rest}'");
 				button.GrabFocus();
 				if (button.Disabled) Console.WriteLine($"error: '{button.Name}' is disabled");
+				else if (Hidden(button)) Console.WriteLine($"error: '{button.Name}' is hidden");
 				else button.EmitSignal("pressed");
 				break;
 			case "type":
@@ -148,6 +149,11 @@ public static class Program
 		return Matches(name).FirstOrDefault() ?? throw new ArgumentException($"no node '{name}'");
 	}
 
+	/// <summary>
+	/// Whether the node or one of its parents is hidden, so a player can't see it.
+	/// </summary>
+	private static bool Hidden(Node node) => node != null && (node is CanvasItem { Visible: false } || Hidden(node.GetParent()));
+
 	private static T Find<T>(string name) where T : Node =>
 		Find(name) as T ?? throw new ArgumentException($"'{name}' is not a {typeof(T).Name}");
 
@@ -212,7 +218,12 @@ public static class Program
 			case Light3D light:
 				parts.Add("color #" + light.LightColor.ToHtml(false));
 				break;
+			case MultiMeshInstance3D multiMesh:
+				parts.Add($"instances {multiMesh.Multimesh.InstanceCount}");
+				break;
 		}
+		if (node is CanvasItem { Modulate: var modulate } && modulate != Colors.White) parts.Add("modulate #" + modulate.ToHtml());
+		if (node is CanvasItem { SelfModulate: var selfModulate } && selfModulate != Colors.White) parts.Add("self-modulate #" + selfModulate.ToHtml());
 		if (node is BaseButton { Disabled: true }) parts.Add("disabled");
 		if (node is BaseButton { ButtonPressed: true }) parts.Add("on");
 		if (node is ColorPickerButton picker) parts.Add("color #" + picker.Color.ToHtml(false));

@@ -127,6 +127,8 @@ public static class Scenes
 		Node main = new Node { Name = "Main" };
 		Add<World>(main, "World");
 		Camera3d camera = Add<Camera3d>(main, "Camera");
+		// The camera looks down at the ruin along its follow offset, 10 up and 4 back: atan(10/4).
+		camera.RotationDegrees = new Vector3(-Mathf.RadToDeg(MathF.Atan(10f / 4f)), 0, 0);
 		SoundManager sound = Add<SoundManager>(main, "SoundManager");
 		sound.Set("buttonSound", Add<AudioStreamPlayer>(sound, "ButtonSound"));
 		sound.Set("miningSound", Add<AudioStreamPlayer>(sound, "MiningSound"));
@@ -175,7 +177,8 @@ public static class Scenes
 
 		PanelContainer gameOver = AddHidden<PanelContainer>(ui, "GameOver");
 		VBoxContainer gameOverBox = Add<VBoxContainer>(gameOver, "VBoxContainer");
-		Add<RichTextLabel>(gameOverBox, "Content");
+		// Opening the last gate shows the panel with this text; a loss writes its own.
+		Add<RichTextLabel>(gameOverBox, "Content").Text = "[font_size=32]You opened the last gate and escaped the ruin!\r";
 		AddButton(gameOverBox, "Back", ui.ExitGame);
 		AddButton(gameOverBox, "Close", ui.HideGameOver);
 		ui.Set("gameOver", gameOver);
