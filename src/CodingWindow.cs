@@ -67,6 +67,12 @@ public partial class CodingWindow : PanelContainer
                 }
             }
 
+            // A deleted block that is highlighted is forgotten too, so no freed block is touched.
+            if (highlightedNode == selectedNode)
+            {
+                highlightedNode = null;
+            }
+
             // Detaching from the graph before QueueFree removes the block from editorWindow's
             // children straight away instead of at the end of the frame.
             editorWindow.RemoveChild(selectedNode);

@@ -165,8 +165,18 @@ public partial class Layer : Node3D
 
         // set gate on a tile that is not collapsed yet
         int gateX, gateZ;
-        // Draws random cells until one is still uncollapsed and still allows "gate"; if no such
-        // cell exists this loop never ends.
+        // With no cell left that is uncollapsed and still allows "gate", the attempt fails and
+        // is retried; otherwise random cells are drawn until one does.
+        bool hasGateCell = false;
+        foreach (Tile tile in tiles)
+        {
+            hasGateCell |= tile.collapsedMesh == null && tile.tileMeshes.ContainsKey("gate");
+        }
+        if (!hasGateCell)
+        {
+            updateFailed = true;
+            return;
+        }
         do
         {
             gateX = GameData.rand.Next(layerSize);

@@ -56,7 +56,7 @@ public partial class OptionsMenu : PanelContainer
 				break;
 
 			case 2: // Windowed Fullscreen (borderless)
-				DisplayServer.WindowSetMode(DisplayServer.WindowMode.ExclusiveFullscreen);
+				DisplayServer.WindowSetMode(DisplayServer.WindowMode.Fullscreen);
 				DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.Borderless, true);
 				break;
 

@@ -49,9 +49,9 @@ public static class Pathfinding
         foreach(var pair in coordToId)
             ConnectPoint(pair.Key, pair.Value);
 
-        // All gates start closed, even those registered as open while connecting.
+        // Each gate link follows its layer's gate, so a gate opened before a load stays open.
         for(int layer = 0; layer < GameData.ruinSize; layer++)
-            UpdateGatePoint(layer, false);
+            UpdateGatePoint(layer, GameData.map[layer].isGateOpen);
     }
 
     private static void AddPointIfValid(int x, int y, int z)

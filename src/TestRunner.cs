@@ -706,6 +706,18 @@ public partial class TestRunner : Node
         GD.Print($"Layer generation success rate: {successfulLayers}/{attempts} ({actualSuccessRate:P2})");
         AssertTrue(actualSuccessRate >= minimumSuccessRate,
             $"layer generation success rate should be at least {minimumSuccessRate:P0}, got {actualSuccessRate:P2}");
+
+        // A 4-wide border often leaves no open cell that allows the gate; that attempt is retried,
+        // so each small layer still ends valid.
+        GameData.layerSize = 4;
+        for (int attempt = 0; attempt < 10; attempt++)
+        {
+            Layer layer = new Layer();
+            layer._Ready();
+            layer.SetupLayer(GameData.layerSize, 0, tiles, new Vector2I(0, 0));
+            AssertTrue(IsGeneratedLayerValid(layer), "small layer generated");
+            layer.Free();
+        }
     }
 
     private void TestItemDataReadableNames()
@@ -856,6 +868,17 @@ public partial class TestRunner : Node
         AssertEqual(target.Position, robot.Position, "robot reached the target");
         AssertTrue(target.wasVisited, "target tile visited");
         AssertEqual(Colors.White, window.GetNode<Control>("Editor/MoveNode").SelfModulate, "no block highlighted after the run");
+
+        // Deleting the running block drops its highlight, so the freed block is never touched.
+        window.GetNode<SpinBox>("Editor/MoveNode/Values/CoordinateZ").Value = 0;
+        window.CompileProgram();
+        robot._Process(1.0 / 60.0);
+        window._Process(1.0 / 60.0);
+        window.GetNode("Editor").EmitSignal("node_selected", window.GetNode("Editor/MoveNode"));
+        Input.ActionPress("delete_node");
+        window._Process(0.0);
+        Input.ActionRelease("delete_node");
+        AssertTrue(window.highlightedNode == null, "deleted block not highlighted");
     }
 
     private void TestCodingWindowScriptFiles()
@@ -1041,6 +1064,10 @@ public partial class TestRunner : Node
         AssertEqual(red, GameData.lightColor, "light color");
         AssertTrue(LightHandler.lights.Count > 0, "the spawn tile is lit");
         AssertTrue(LightHandler.lights.TrueForAll(light => light.LightColor == red), "lights recoloured");
+
+        // Windowed fullscreen is borderless and not exclusive.
+        options.OnScreenModeSelected(2);
+        AssertEqual(DisplayServer.WindowMode.Fullscreen, DisplayServer.WindowGetMode(), "windowed fullscreen mode");
     }
 
     private void TestSavedGameLoadsFromMenu()
@@ -1054,6 +1081,7 @@ public partial class TestRunner : Node
         ironRobotics.paidResources = true;
         ironRobotics.elapsedResearchTime = ironRobotics.data.CraftTime / 2;
         GameData.robots[0].robotType = "bronze_robot";
+        game.GetNode<World>("World").OpenGate(0);
         game.GetNode<UIHandler>("UI").SaveGame();
         game.Free();
 
@@ -1068,6 +1096,9 @@ public partial class TestRunner : Node
         AssertEqual(ResearchState.RESEARCHED, GameData.availableResearch["stoneage"].state, "research restored");
         AssertEqual(ResearchState.RESEARCHED, GameData.availableResearch["iron_robotics"].state, "saved research finished");
         AssertEqual("bronze_robot", GameData.robots[0].robotType, "robot restored");
+        // The gate opened before the save leads down to layer 1 after the load.
+        Vector2I gate = GameData.map[0].gateCoordinate;
+        AssertEqual(2, Pathfinding.GetPath(new Vector3I(gate.X, 0, gate.Y), new Vector3I(gate.X, 1, gate.Y)).Count, "open gate passable");
     }
 
     private void TestGameOverAndTutorial()
