@@ -26,7 +26,7 @@ public static class FileHandler {
     public static void SaveProgram(string filename, string content) {
         CreateScriptDirectory();
 
-        FileAccess file = FileAccess.Open(GetProgramPath(filename), FileAccess.ModeFlags.Write);
+        using FileAccess file = FileAccess.Open(GetProgramPath(filename), FileAccess.ModeFlags.Write);
         
         if(file == null) {
             return;
@@ -87,7 +87,7 @@ public static class FileHandler {
             return "";
         }
 
-        FileAccess file = FileAccess.Open(filePath, FileAccess.ModeFlags.Read);
+        using FileAccess file = FileAccess.Open(filePath, FileAccess.ModeFlags.Read);
 
         if(file == null) {
             return "";

@@ -27,17 +27,22 @@ public class HarvestNode : ProgramNode
             return NodeResult.SUCCESS;
         }
 
+        // Nothing is extracted while the inventory has no room for the unit, so the resource
+        // does not shrink for nothing.
+        if (GameData.inventory.GetFreeCapacity(tile.resource.item.Id, tile.resource.item.StackSize) < 1)
+        {
+            lastExecutionMessage = "Not enough space";
+            return NodeResult.FAILURE;
+        }
+
         // Extract accumulates time across frames and returns true only once a unit is done.
         if (!tile.resource.Extract(delta))
         {
             return NodeResult.RUNNING;
         }
 
-        // The sound plays before the inventory check, so it is also heard when the item is then
-        // rejected for lack of space.
         SoundManager.PlayMining();
 
-        // The extracted unit is lost if the inventory is full; extraction already happened above.
         if (!GameData.inventory.AddItem(new Item() { data = tile.resource.item }, 1))
         {
             lastExecutionMessage = "Not enough space";

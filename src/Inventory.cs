@@ -145,7 +145,7 @@ public class Inventory
     /// Sums room left in existing stacks plus a full stack per empty slot, e.g. 2 slots of 80/100
     /// with 1 empty slot gives 20+20+100 = 140.
     /// </summary>
-    int GetFreeCapacity(string id, int stackSize)
+    public int GetFreeCapacity(string id, int stackSize)
     {
         int freeCapacity = 0;
 

@@ -113,7 +113,7 @@ public static class ResourceLoader {
     /// Malformed JSON throws from the deserializer. A duplicate Id throws from Add.
     /// </summary>
     public static SortedDictionary<String, ItemData> LoadItems() {
-        FileAccess file = FileAccess.Open(RecipesPath, FileAccess.ModeFlags.Read);
+        using FileAccess file = FileAccess.Open(RecipesPath, FileAccess.ModeFlags.Read);
         
         if(file == null) {
             return new();
@@ -140,7 +140,7 @@ public static class ResourceLoader {
     /// Add, and a missing file yields an empty set.
     /// </summary>
     public static Dictionary<String, Research> LoadResearch() {
-        FileAccess file = FileAccess.Open(ResearchPath, FileAccess.ModeFlags.Read);
+        using FileAccess file = FileAccess.Open(ResearchPath, FileAccess.ModeFlags.Read);
         
         if(file == null) {
             return new();

@@ -77,6 +77,8 @@ public partial class RobotList : PanelContainer
 
 	public void ReloadSelectableRobots()
 	{
+		// The rebuilt list selects no robot type, so none is left to spawn.
+		spawnId = "";
 		selectableRobots.Clear();
 
 		if(GameData.robots.Count >= GameData.maxRobotCount)

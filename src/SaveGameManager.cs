@@ -148,7 +148,7 @@ public static class SaveGameManager {
 	private static void SaveJson<T>(String path, T data) {
 		String json = JsonSerializer.Serialize(data, JsonOptions);
 
-		FileAccess file = FileAccess.Open(path, FileAccess.ModeFlags.Write);
+		using FileAccess file = FileAccess.Open(path, FileAccess.ModeFlags.Write);
 
 		if (file == null) {
 			return;
@@ -166,7 +166,7 @@ public static class SaveGameManager {
 			return default;
 		}
 
-		FileAccess file = FileAccess.Open(path, FileAccess.ModeFlags.Read);
+		using FileAccess file = FileAccess.Open(path, FileAccess.ModeFlags.Read);
 
 		if (file == null) {
 			return default;

@@ -341,6 +341,7 @@ public partial class TestRunner : Node
         AssertTrue(GameData.map[0].tiles[0, 0].resource.IsEndless(), "resource should become endless");
         // A sacrifice consumes the robot, so the robot list must end empty.
         AssertEqual(0, GameData.robots.Count, "robot should be removed");
+        GameData.map[0].Free();
     }
 
     private void TestNoRobotRecoveryDetectsLoss()
@@ -527,6 +528,8 @@ public partial class TestRunner : Node
         // layer files apart.
         AssertEqual("spawn", loaded.Layers[0].Tiles[0].CollapsedMesh, "layer 0 tile");
         AssertEqual("gate", loaded.Layers[1].Tiles[0].CollapsedMesh, "layer 1 tile");
+        GameData.map[0].Free();
+        GameData.map[1].Free();
     }
 
     private void TestIfNodeEvaluatesInventoryComparisons()
@@ -669,6 +672,8 @@ public partial class TestRunner : Node
 
         AssertTrue(layer.isGateOpen, "gate should be open");
         AssertFalse(layer.tiles[0, 0].ContentNode.Visible, "gate content should be hidden");
+        layer.tiles[0, 0].ContentNode.Free();
+        layer.Free();
     }
 
     private void TestLayerGenerationSuccessRate()
@@ -782,6 +787,8 @@ public partial class TestRunner : Node
         node.Execute(new Robot { Position = Vector3.Zero }, 0.0);
 
         AssertEqual(1, node.targetPosition.Y, "explore target layer");
+        GameData.map[0].Free();
+        GameData.map[1].Free();
     }
 
     private void TestLightMovesTowardTile()
@@ -930,6 +937,7 @@ public partial class TestRunner : Node
         // Harvest: one stone from the tile into the inventory once a second has passed.
         AssertEqual(NodeResult.SUCCESS, new HarvestNode().Execute(robot, 1.0), "harvest result");
         AssertEqual(1, GameData.inventory.GetItemAmount("stone"), "harvested stone");
+        GameData.map[0].Free();
 
         // Craft: ingredients for exactly two steam make two, one unit a craft time.
         ItemData steam = GameData.availableItems["steam"];
@@ -1160,7 +1168,7 @@ public partial class TestRunner : Node
 
     /// <summary>
     /// Builds a 1x1 layer whose only tile holds stone and uses the given mesh name. It is not
-    /// placed in the scene tree.
+    /// placed in the scene tree, so the check that builds it frees it.
     /// </summary>
     private Layer CreateTestLayer(int level, string collapsedMesh)
     {

@@ -60,7 +60,8 @@ public partial class WorldSetup : Control
 			value = (value * 31) + character;
 		}
 
-		return Math.Abs(value);
+		// int.MinValue has no positive counterpart, so it becomes int.MaxValue.
+		return value == int.MinValue ? int.MaxValue : Math.Abs(value);
 	}
 
 	private void UpdateSeedPreview()

@@ -40,9 +40,15 @@ namespace Godot
 		DoesNotExist = 33
 	}
 
-	public class GodotObject
+	public class GodotObject : IDisposable
 	{
 		internal bool freed;
+
+		/// <summary>
+		/// Lets go of the C# side of the object; nothing here holds an engine handle (a file is
+		/// read or written whole in each call), so nothing is left to release.
+		/// </summary>
+		public void Dispose() { }
 
 		public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance.freed;
 
