@@ -16,9 +16,9 @@ public partial class Camera3d : Camera3D
 	public override void _Process(double delta)
     {
         // Check if the current focused control is a LineEdit or TextEdit
-        var currentEvent = GetViewport().GuiGetFocusOwner();
+        var focusOwner = GetViewport().GuiGetFocusOwner();
         // While a text field has focus, typed movement keys must not pan the camera.
-        if (currentEvent is LineEdit || currentEvent is TextEdit)
+        if (focusOwner is LineEdit || focusOwner is TextEdit)
         {
             // Skip processing while typing
             return;
@@ -32,8 +32,6 @@ public partial class Camera3d : Camera3D
 
     public void MoveCamera(double delta)
     {
-        var deltverified = (float) delta;
-
         // Define the maximum pitch in one direction
         var eulerRotation = RotationDegrees;
         eulerRotation.X = Mathf.Clamp(eulerRotation.X, -90, 90);
@@ -50,7 +48,7 @@ public partial class Camera3d : Camera3D
         }
         if (Input.IsActionPressed("move_backward"))
         {
-            if(Position.Z < GameData.layerSize * 6)
+            if(Position.Z < GameData.layerSize * GameData.tileWidth)
                 direction -= Transform.Basis.Z;
         }
         if (Input.IsActionPressed("move_left"))
@@ -60,7 +58,7 @@ public partial class Camera3d : Camera3D
         }
         if (Input.IsActionPressed("move_right"))
         {
-            if (Position.X < GameData.layerSize * 6)
+            if (Position.X < GameData.layerSize * GameData.tileWidth)
                 direction += Transform.Basis.X;
         }
 
@@ -70,19 +68,19 @@ public partial class Camera3d : Camera3D
             robot = null;
             // Normalizing keeps diagonal speed equal to straight speed; sprint multiplies it by
             // 2.5.
-            direction = direction.Normalized() * Speed * (Input.IsActionPressed("sprint")? 2.5f : 1) * deltverified;
+            direction = direction.Normalized() * Speed * (Input.IsActionPressed("sprint")? 2.5f : 1) * (float)delta;
             Translate(direction);
         }
         else if (robot != null)
         {
             // Following snaps the camera 4 units behind the robot on Z, at the visible layer's
             // height, every frame no key is held.
-            Position = new Vector3(robot.Position.X, 10 - GameData.visibleLayer * 4, robot.Position.Z + 4);
+            Position = new Vector3(robot.Position.X, 10 - GameData.visibleLayer * GameData.tileHeight, robot.Position.Z + 4);
         }
 
         // Height is 10 minus 4 per visible layer, e.g. layer 2 gives Y = 2.
-        if (Position.Y != 10 - GameData.visibleLayer * 4)
-            Position = new Vector3(Position.X, 10 - GameData.visibleLayer * 4, Position.Z);
+        if (Position.Y != 10 - GameData.visibleLayer * GameData.tileHeight)
+            Position = new Vector3(Position.X, 10 - GameData.visibleLayer * GameData.tileHeight, Position.Z);
     }
 
     public void Follow(Robot robot)
