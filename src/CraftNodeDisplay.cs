@@ -36,14 +36,14 @@ public partial class CraftNodeDisplay : NodeDisplay
 		
 		HBoxContainer valueContainer = GetValueContainer();
 		OptionButton itemOption = valueContainer.GetNode<OptionButton>("./Item");
-		// The text before the first colon is taken as the item id, so entries are expected to
-		// start with "<id>:".
-		string itemId = itemOption.GetItemText(itemOption.GetSelectedId()).Split(":")[0];
+		// The text before the first colon is taken as the item name, so entries are expected to
+		// start with "<name>:".
+		string itemName = itemOption.GetItemText(itemOption.GetSelectedId()).Split(":")[0];
 		// A missing id, such as the "Select item..." entry, keeps the previous selectedItem
 		// instead of clearing it.
-		if (GameData.availableItems.ContainsKey(ItemData.GetIndex(itemId)))
+		if (GameData.availableItems.ContainsKey(ItemData.GetIndex(itemName)))
 		{
-			craftNode.selectedItem = new Item() { data = GameData.availableItems[ItemData.GetIndex(itemId)] };
+			craftNode.selectedItem = new Item() { data = GameData.availableItems[ItemData.GetIndex(itemName)] };
 		}
 
 		craftNode.amount = (int)valueContainer.GetNode<SpinBox>("./Amount").Value;

@@ -36,11 +36,11 @@ public partial class IfNodeDisplay : NodeDisplay
 		HBoxContainer valueContainer = GetValueContainer();
 
 		OptionButton itemOption = valueContainer.GetNode<OptionButton>("./Item");
-		// The item id is the text before the first colon of the selected entry.
-		string itemId = itemOption.GetItemText(itemOption.GetSelectedId()).Split(":")[0];
-		if (GameData.availableItems.ContainsKey(ItemData.GetIndex(itemId)))
+		// The item name is the text before the first colon of the selected entry.
+		string itemName = itemOption.GetItemText(itemOption.GetSelectedId()).Split(":")[0];
+		if (GameData.availableItems.ContainsKey(ItemData.GetIndex(itemName)))
 		{
-			ifNode.selectedItem = new Item() { data = GameData.availableItems[ItemData.GetIndex(itemId)] };
+			ifNode.selectedItem = new Item() { data = GameData.availableItems[ItemData.GetIndex(itemName)] };
 		}
 		
 		ifNode.amount = (int)valueContainer.GetNode<SpinBox>("./Amount").Value;

@@ -91,16 +91,16 @@ public partial class Map : PanelContainer
 
     private void UpdateVisibleRobotTiles()
     {
-        var increasedVisibleRobots = BuildVisibleRobots();
-        if (HasSameVisibleRobots(visibleRobots, increasedVisibleRobots))
+        var updatedVisibleRobots = BuildVisibleRobots();
+        if (HasSameVisibleRobots(visibleRobots, updatedVisibleRobots))
             return;
 
         // Both the old and the new positions are redrawn: the old ones to drop a border, the new
         // ones to add it.
-        List<Vector2I> affectedTiles = GetAffectedRobotTiles(visibleRobots, increasedVisibleRobots);
+        List<Vector2I> affectedTiles = GetAffectedRobotTiles(visibleRobots, updatedVisibleRobots);
         // Swapped before redrawing because UpdateMap rebuilds its own lookup, but later
         // comparisons use this field.
-        visibleRobots = increasedVisibleRobots;
+        visibleRobots = updatedVisibleRobots;
 
         foreach (Vector2I tilePosition in affectedTiles)
             UpdateTileAtPosition(tilePosition);

@@ -76,11 +76,11 @@ public partial class NodeDisplay : GraphNode
 	}
 	static PackedScene GetPrefab(string nodeName, Dictionary<ProgramNode, PackedScene> DSLNodes)
 	{
-		foreach (ProgramNode ProgramNode in DSLNodes.Keys)
+		foreach (ProgramNode programNode in DSLNodes.Keys)
 		{
-			if (ProgramNode.DisplayText.ToLower() == nodeName)
+			if (programNode.DisplayText.ToLower() == nodeName)
 			{
-				return DSLNodes[ProgramNode];
+				return DSLNodes[programNode];
 			}
 		}
 		return null;

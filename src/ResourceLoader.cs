@@ -154,8 +154,8 @@ public static class ResourceLoader {
             return research;
         }
 
-        foreach(var l_research in loadedResearch) {
-            research.Add(l_research.Id, new Research(l_research));
+        foreach(var researchData in loadedResearch) {
+            research.Add(researchData.Id, new Research(researchData));
         }
 
         return research;
