@@ -10,7 +10,7 @@ public class GameData {
 	public static Boolean debugMode = false;
 
 	// World settings
-	public static System.Random rand = new(seed);
+	public static Random rand = new(seed);
 	public static Int32 currentLayer = 0;
 	public static Int32 visibleLayer = 0;
 	public static Int32 lowestLayer = 0;

@@ -75,7 +75,7 @@ public partial class InventoryDisplay : PanelContainer
         return itemDisplay;
     }
 
-    public void OnInventoryUpdate(System.Object sender, System.EventArgs args)
+    public void OnInventoryUpdate(object sender, System.EventArgs args)
     {
         ReloadItems();
         UpdateInventorySpace();

@@ -23,7 +23,7 @@ public partial class WhileNodeDisplay : NodeDisplay
         {
             if (display.node is WhileNode whileNode)
             {
-                whileNode.selectedItem = new Item{data = GameData.availableItems[(item)]};
+                whileNode.selectedItem = new Item{data = GameData.availableItems[item]};
                 whileNode.comparator = comparator;
             }
         }

@@ -172,7 +172,7 @@ public partial class World : Node3D
 		GameData.robots.Add(instance);
 	}
 
-	private void SpawnSavedRobots(System.Collections.Generic.List<RobotSaveData> savedRobots)
+	private void SpawnSavedRobots(List<RobotSaveData> savedRobots)
 	{
 		// A null or empty robot list still yields one default robot.
 		if (savedRobots == null || savedRobots.Count == 0)
