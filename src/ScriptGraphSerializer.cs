@@ -43,7 +43,7 @@ public class ScriptGraphSerializer
             return;
         }
 
-        // 保存加载的节点，用于后续连接
+        // The loaded nodes are kept by their saved Id for the links made afterwards.
         System.Collections.Generic.Dictionary<string, NodeDisplay> loadedNodes =
             new System.Collections.Generic.Dictionary<string, NodeDisplay>();
 
@@ -105,7 +105,7 @@ public class ScriptGraphSerializer
         string nodeType = nodeData["Type"].AsString();
         string nodeContent = nodeData["Content"].AsString();
 
-        // 使用数据驱动加载节点
+        // The block is built from its saved type and content.
         NodeDisplay node = NodeDisplay.Load(nodeType, nodeContent, dslNodes);
         if (node == null)
         {
@@ -135,7 +135,7 @@ public class ScriptGraphSerializer
         NodeDisplay nodeDisplay,
         System.Collections.Generic.Dictionary<string, NodeDisplay> loadedNodes)
     {
-        // 使用节点保存时的 Id 作为索引
+        // The Id the node was saved with serves as the key.
         string nodeId = nodeDisplay.Name.ToString();
         if (nodeData.ContainsKey("Id"))
         {
@@ -226,7 +226,7 @@ public class ScriptGraphSerializer
                 continue;
             }
 
-            // 在保存前，先将节点上的表单信息写回 node.node
+            // The values in the block's controls are written back to node.node before saving.
             node.ReadParameters();
 
             Godot.Collections.Dictionary nodeData = new Godot.Collections.Dictionary();
@@ -249,7 +249,7 @@ public class ScriptGraphSerializer
         foreach (Godot.Collections.Dictionary connection in editorWindow.GetConnectionList())
         {
             Godot.Collections.Dictionary savedConnection = new Godot.Collections.Dictionary();
-            // 保存节点索引（Name），而不是节点对象
+            // The nodes are saved by their Name, not as node objects.
             savedConnection["From"] = connection["from_node"].AsStringName().ToString();
             savedConnection["FromPort"] = (int)connection["from_port"];
             savedConnection["To"] = connection["to_node"].AsStringName().ToString();
